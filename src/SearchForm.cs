@@ -11,6 +11,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Web;
+using YellEntry = YellCrawler.YellCrawler.YellEntry;
 
 namespace YellCrawler
 {
@@ -666,7 +667,9 @@ namespace YellCrawler
 			// user stays null only when the dialog was cancelled before any login succeeded.
 			if(null == user)
 			{
-				Application.Exit();
+				// ExitThread ends the message loop; Exit would close the form while it loads,
+				// which Mono's Form does not survive.
+				Application.ExitThread();
 			}
 
 			// These run before loadCommpleted is set. The checkbox handlers therefore skip the
@@ -685,9 +688,9 @@ namespace YellCrawler
 			XPathNavigator nav = null;
 			try
 			{
-				string path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+				string path = AppDomain.CurrentDomain.BaseDirectory;
 				// config.xml is read from the folder that holds the executable.
-				doc = new XPathDocument(path.Substring(0, path.LastIndexOf('\\'))+"\\config.xml");
+				doc = new XPathDocument(path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar))+Path.DirectorySeparatorChar+"config.xml");
 				nav = doc.CreateNavigator();
 				nodeIterator = nav.Select("/uk/country/@name");
 
@@ -709,7 +712,7 @@ namespace YellCrawler
 			catch(System.Exception)
 			{	
 				MessageBox.Show(this, "Unable to load configuration file config.xml. Please make sure you have properly installed the software", "PritaTix", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				Application.Exit();
+				Application.ExitThread();
 			}
 		}
 
@@ -889,9 +892,9 @@ namespace YellCrawler
 		private void timerUpdateUI_Tick(object sender, System.EventArgs e)
 		{
 			labelStatus.Text = manager.ToString();
-			// balance holds pence. For example, 1050 shows as "£ 10.50": 1050/100 gives the pounds
-			// and 1050%100 gives the pence.
-			labelCredit.Text = "Current Balance - £ " + (balance/100).ToString() + "." + (balance%100).ToString();
+			// balance holds pence. For example, 1005 shows as "£ 10.05": 1005/100 gives the pounds
+			// and 1005%100 gives the pence, always shown with two digits.
+			labelCredit.Text = "Current Balance - £ " + (balance/100).ToString() + "." + (balance%100).ToString("00");
 
 			string option = null;
 			if(0 < manager.ResultCount)
@@ -1072,8 +1075,8 @@ namespace YellCrawler
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = Process.GetCurrentProcess().MainModule.FileName;
-				pos = configPath.LastIndexOf('\\');
+				configPath = AppDomain.CurrentDomain.BaseDirectory;
+				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
 				// The template is copied from the executable's folder over the chosen file. The
 				// INSERTs need its existing "results" table with these six columns.
 				pattern = configPath.Substring(0, pos+1) + "template.xls";
@@ -1133,8 +1136,8 @@ namespace YellCrawler
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = Process.GetCurrentProcess().MainModule.FileName;
-				pos = configPath.LastIndexOf('\\');
+				configPath = AppDomain.CurrentDomain.BaseDirectory;
+				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
 				pattern = configPath.Substring(0, pos+1) + "template.mdb";
 				File.Copy(pattern, path, true);
 				manager.GetResults(res, 0, resultCount);
@@ -1325,7 +1328,7 @@ namespace YellCrawler
 			try 
 			{
 				// Create the request to be sent for authentication
-				request = (HttpWebRequest)WebRequest.Create("https://www.pritatix.example/site/save.php");
+				request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["AccountServer"] + "/site/save.php");
 				request.Method = "POST";
 				request.AllowWriteStreamBuffering=false; 
 
@@ -1379,7 +1382,7 @@ namespace YellCrawler
 			try 
 			{
 				// Create the request to be sent for authentication
-				request = (HttpWebRequest)WebRequest.Create("https://www.pritatix.example/site/balance.php");
+				request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["AccountServer"] + "/site/balance.php");
 				request.Method = "POST";
 				request.AllowWriteStreamBuffering=false; 
 				request.ContentType = "application/x-www-form-urlencoded";

@@ -144,10 +144,10 @@ namespace YellCrawler
 				// is searched as one place.
 				if(Location.SPECIFIC != locationType)
 				{
-					string		strCrawlerPath	= System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-					strCrawlerPath				= strCrawlerPath.Substring(0, strCrawlerPath.LastIndexOf('\\'));
+					string		strCrawlerPath	= AppDomain.CurrentDomain.BaseDirectory;
+					strCrawlerPath				= strCrawlerPath.Substring(0, strCrawlerPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
-					doc							= new XPathDocument(strCrawlerPath + "\\config.xml");
+					doc							= new XPathDocument(strCrawlerPath + System.IO.Path.DirectorySeparatorChar + "config.xml");
 					nav							= doc.CreateNavigator();
 					switch(locationType)
 					{
