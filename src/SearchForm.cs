@@ -475,7 +475,7 @@ namespace YellCrawler
 			// 
 			this.label4.Location = new System.Drawing.Point(336, 19);
 			this.label4.Name = "label4";
-			this.label4.Size = new System.Drawing.Size(100, 13);
+			this.label4.Size = new System.Drawing.Size(100, 16);
 			this.label4.TabIndex = 3;
 			this.label4.Text = "Displaying results:";
 			// 
@@ -492,7 +492,7 @@ namespace YellCrawler
 			// 
 			this.labelStatus.Location = new System.Drawing.Point(48, 19);
 			this.labelStatus.Name = "labelStatus";
-			this.labelStatus.Size = new System.Drawing.Size(176, 13);
+			this.labelStatus.Size = new System.Drawing.Size(176, 16);
 			this.labelStatus.TabIndex = 1;
 			this.labelStatus.Text = "Status: Idle";
 			// 
@@ -688,7 +688,7 @@ namespace YellCrawler
 			XPathNavigator nav = null;
 			try
 			{
-				string path = AppDomain.CurrentDomain.BaseDirectory;
+				string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
 				// config.xml is read from the folder that holds the executable.
 				doc = new XPathDocument(path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar))+Path.DirectorySeparatorChar+"config.xml");
 				nav = doc.CreateNavigator();
@@ -729,6 +729,8 @@ namespace YellCrawler
 				{
 					listViewResults.Columns.Remove(columnHeaderAddress);
 				}
+				// The rows are built again to follow the columns.
+				comboBoxSelectResults_SelectedIndexChanged(null, null);
 			}
 		}
 
@@ -752,6 +754,7 @@ namespace YellCrawler
 				{
 					listViewResults.Columns.Remove(columnHeaderPhone);
 				}
+				comboBoxSelectResults_SelectedIndexChanged(null, null);
 			}
 		}
 
@@ -776,6 +779,7 @@ namespace YellCrawler
 				{
 					listViewResults.Columns.Remove(columnHeaderWeb);
 				}
+				comboBoxSelectResults_SelectedIndexChanged(null, null);
 			}
 		}
 
@@ -804,6 +808,7 @@ namespace YellCrawler
 				{
 					listViewResults.Columns.Remove(columnHeaderEmail);
 				}
+				comboBoxSelectResults_SelectedIndexChanged(null, null);
 			}
 		}
 
@@ -1075,7 +1080,7 @@ namespace YellCrawler
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = AppDomain.CurrentDomain.BaseDirectory;
+				configPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
 				// The template is copied from the executable's folder over the chosen file. The
 				// INSERTs need its existing "results" table with these six columns.
@@ -1136,7 +1141,7 @@ namespace YellCrawler
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = AppDomain.CurrentDomain.BaseDirectory;
+				configPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
 				pattern = configPath.Substring(0, pos+1) + "template.mdb";
 				File.Copy(pattern, path, true);

@@ -78,6 +78,7 @@ namespace YellCrawler
 				this.maxThreads = threads;
 				this.waiting.Clear();
 				this.results.Clear();
+				htResults.Clear();
 				disambiguation.Clear();
 				// Setup runs on its own thread because the topic dialog and the config read would
 				// otherwise block the caller.
@@ -144,7 +145,7 @@ namespace YellCrawler
 				// is searched as one place.
 				if(Location.SPECIFIC != locationType)
 				{
-					string		strCrawlerPath	= AppDomain.CurrentDomain.BaseDirectory;
+					string		strCrawlerPath	= System.Reflection.Assembly.GetExecutingAssembly().Location;
 					strCrawlerPath				= strCrawlerPath.Substring(0, strCrawlerPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
 					doc							= new XPathDocument(strCrawlerPath + System.IO.Path.DirectorySeparatorChar + "config.xml");

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Collections;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Configuration.Internal;
@@ -16,7 +18,17 @@ namespace YellCrawler.Tests
 
 		public Stand()
 		{
-			Server = new StubServer.Server(0);
+			// The sample listing file, and 60 more firms in one town, for more than a page of 50.
+			string listing = Path.GetTempFileName();
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "directory.txt"), listing, true);
+			using(StreamWriter writer = File.AppendText(listing))
+			{
+				for(int i = 0; i < 60; i++)
+				{
+					writer.WriteLine("Widgets\tWidget Works " + i.ToString("00") + "\t" + i + " Mill Lane\tTestville\t0100 000 " + i.ToString("000") + "\t\t");
+				}
+			}
+			Server = new StubServer.Server(0, listing);
 			Server.Start();
 			string address = "http://127.0.0.1:" + Server.Port;
 			// Mono's System.Web swaps the configuration system once, on its first use; then the
@@ -26,6 +38,35 @@ namespace YellCrawler.Tests
 			settings.appSettings["AccountServer"] = address;
 			settings.inner = (IInternalConfigSystem)typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { settings });
 			WebRequest.DefaultWebProxy = new WebProxy(address);
+		}
+
+		// Runs a search to its end, as the Search button starts it.
+		public static SearchManager Crawl(SearchManager manager, string keyword, string firm, SearchManager.Location location, string where)
+		{
+			manager.Start(keyword, firm, location, where, 1);
+			Wait(manager, SearchManager.State.STOPPED);
+			return manager;
+		}
+
+		public static void Wait(SearchManager manager, SearchManager.State state)
+		{
+			for(int i = 0; i < 600 && state != manager.State_; i++)
+			{
+				System.Threading.Thread.Sleep(100);
+			}
+			Assert.Equal(state, manager.State_);
+		}
+
+		public static ArrayList Names(SearchManager manager)
+		{
+			YellCrawler.YellEntry[] entries = new YellCrawler.YellEntry[manager.ResultCount];
+			manager.GetResults(entries, 0, entries.Length);
+			ArrayList names = new ArrayList();
+			foreach(YellCrawler.YellEntry entry in entries)
+			{
+				names.Add(entry.Name);
+			}
+			return names;
 		}
 
 		public void Dispose()
