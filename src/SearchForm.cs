@@ -1123,6 +1123,7 @@ namespace YellCrawler
 					myAccessConn.Close();
 				}
 				MessageBox.Show(e.ToString());
+				return false;
 			}
 			return true;
 		}
@@ -1182,6 +1183,7 @@ namespace YellCrawler
 					myAccessConn.Close();
 				}
 				MessageBox.Show(e.ToString());
+				return false;
 			}
 			return true;
 		}
@@ -1223,6 +1225,7 @@ namespace YellCrawler
 					{
 						sb.Append(y.Email);
 					}
+					sb.Append("\"");
 					sw.WriteLine(sb.ToString());
 				}
 			}

@@ -6,6 +6,8 @@ using System.Configuration;
 using System.Configuration.Internal;
 using System.Net;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace YellCrawler.Tests
@@ -52,7 +54,7 @@ namespace YellCrawler.Tests
 		{
 			for(int i = 0; i < 600 && state != manager.State_; i++)
 			{
-				System.Threading.Thread.Sleep(100);
+				Thread.Sleep(100);
 			}
 			Assert.Equal(state, manager.State_);
 		}
@@ -67,6 +69,33 @@ namespace YellCrawler.Tests
 				names.Add(entry.Name);
 			}
 			return names;
+		}
+
+		// Answers the next message boxes as a user would, with their first button (OK or Yes),
+		// and keeps their texts; Mono's message box form holds them in private fields.
+		public static ArrayList Answer(int boxes)
+		{
+			ArrayList texts = ArrayList.Synchronized(new ArrayList());
+			Thread answerer = new Thread(delegate()
+			{
+				ArrayList answered = new ArrayList();
+				for(int i = 0; i < 300 && answered.Count < boxes; i++)
+				{
+					Thread.Sleep(100);
+					foreach(Form box in new ArrayList(Application.OpenForms))
+					{
+						if("MessageBoxForm" == box.GetType().Name && !answered.Contains(box))
+						{
+							answered.Add(box);
+							texts.Add(Get<string>(box, "msgbox_text"));
+							box.Invoke(new MethodInvoker(Get<Button[]>(box, "buttons")[0].PerformClick));
+						}
+					}
+				}
+			});
+			answerer.IsBackground = true;
+			answerer.Start();
+			return texts;
 		}
 
 		public void Dispose()
