@@ -39,6 +39,13 @@ namespace YellCrawler.Tests
 				Stand.Call(form, typeof(SearchForm), "buttonRefreshBalance_Click", null, EventArgs.Empty);
 				Stand.Call(form, typeof(SearchForm), "timerUpdateUI_Tick", null, EventArgs.Empty);
 				Assert.Equal("Current Balance - £ 10.05", Stand.Get<Label>(form, "labelCredit").Text);
+
+				// A refused reply keeps the balance and says so.
+				Stand.Set(form, "password", "");
+				System.Collections.ArrayList texts = Stand.Answer(1);
+				Stand.Call(form, typeof(SearchForm), "buttonRefreshBalance_Click", null, EventArgs.Empty);
+				Assert.Equal(new object[] { "We are sorry but we could not retrieve your balance at this time. Please try again." }, texts.ToArray());
+				Assert.Equal(1005, Stand.Get<int>(form, "balance"));
 			}
 		}
 	}
