@@ -15,9 +15,7 @@ namespace YellCrawler.Tests
 
 		static YellEntry Find(SearchManager manager, string name)
 		{
-			YellEntry[] entries = new YellEntry[manager.ResultCount];
-			manager.GetResults(entries, 0, entries.Length);
-			foreach(YellEntry entry in entries)
+			foreach(YellEntry entry in Stand.Entries(manager))
 			{
 				if(name == entry.Name)
 				{

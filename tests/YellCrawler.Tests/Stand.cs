@@ -59,12 +59,17 @@ namespace YellCrawler.Tests
 			Assert.Equal(state, manager.State_);
 		}
 
-		public static ArrayList Names(SearchManager manager)
+		public static YellCrawler.YellEntry[] Entries(SearchManager manager)
 		{
 			YellCrawler.YellEntry[] entries = new YellCrawler.YellEntry[manager.ResultCount];
 			manager.GetResults(entries, 0, entries.Length);
+			return entries;
+		}
+
+		public static ArrayList Names(SearchManager manager)
+		{
 			ArrayList names = new ArrayList();
-			foreach(YellCrawler.YellEntry entry in entries)
+			foreach(YellCrawler.YellEntry entry in Entries(manager))
 			{
 				names.Add(entry.Name);
 			}
