@@ -1195,39 +1195,47 @@ namespace YellCrawler
 			StringBuilder sb = new StringBuilder();
 			YellEntry []res = new YellEntry[resultCount];
 			manager.GetResults(res, 0, resultCount);
-			using(StreamWriter sw = new StreamWriter(path))
+			try
 			{
-				foreach(YellEntry y in res)
+				using(StreamWriter sw = new StreamWriter(path))
 				{
-					sb.Length = 0;
-					sb.Append(iter++);
-					// Every field is written even when unchecked, left empty, so each line keeps
-					// the same column positions.
-					sb.Append(",\"");
-					sb.Append(y.Name);
-					sb.Append("\",\"");
-					if(checkBoxAddress.Checked)
+					foreach(YellEntry y in res)
 					{
-						sb.Append(y.Address);
+						sb.Length = 0;
+						sb.Append(iter++);
+						// Every field is written even when unchecked, left empty, so each line keeps
+						// the same column positions. A quote inside a field is doubled.
+						sb.Append(",\"");
+						sb.Append(y.Name.Replace("\"", "\"\""));
+						sb.Append("\",\"");
+						if(checkBoxAddress.Checked)
+						{
+							sb.Append(y.Address.Replace("\"", "\"\""));
+						}
+						sb.Append("\",\"");
+						if(checkBoxPhone.Checked)
+						{
+							sb.Append(y.Phone.Replace("\"", "\"\""));
+						}
+						sb.Append("\",\"");
+						if(checkBoxWeb.Checked)
+						{
+							sb.Append(y.Url.Replace("\"", "\"\""));
+						}
+						sb.Append("\",\"");
+						if(checkBoxEmail.Checked)
+						{
+							sb.Append(y.Email.Replace("\"", "\"\""));
+						}
+						sb.Append("\"");
+						sw.WriteLine(sb.ToString());
 					}
-					sb.Append("\",\"");
-					if(checkBoxPhone.Checked)
-					{
-						sb.Append(y.Phone);
-					}
-					sb.Append("\",\"");
-					if(checkBoxWeb.Checked)
-					{
-						sb.Append(y.Url);
-					}
-					sb.Append("\",\"");
-					if(checkBoxEmail.Checked)
-					{
-						sb.Append(y.Email);
-					}
-					sb.Append("\"");
-					sw.WriteLine(sb.ToString());
 				}
+			}
+			catch(System.Exception)
+			{
+				// The file could not be written, e.g. it is open in another program.
+				return false;
 			}
 			return true;
 		}
@@ -1239,39 +1247,47 @@ namespace YellCrawler
 			StringBuilder sb = new StringBuilder();
 			YellEntry []res = new YellEntry[resultCount];
 			manager.GetResults(res, 0, resultCount);
-			using(StreamWriter sw = new StreamWriter(path))
+			try
 			{
-				foreach(YellEntry y in res)
+				using(StreamWriter sw = new StreamWriter(path))
 				{
-					sb.Length = 0;
-					sb.Append(iter++);
-					// Each entry is a numbered block of tab-separated label lines, followed by a
-					// blank line.
-					sb.Append("\r\nName:\t");
-					sb.Append(y.Name);
-					if(checkBoxAddress.Checked)
+					foreach(YellEntry y in res)
 					{
-						sb.Append("\r\nAddress:\t");
-						sb.Append(y.Address);
+						sb.Length = 0;
+						sb.Append(iter++);
+						// Each entry is a numbered block of tab-separated label lines, followed by a
+						// blank line.
+						sb.Append("\r\nName:\t");
+						sb.Append(y.Name);
+						if(checkBoxAddress.Checked)
+						{
+							sb.Append("\r\nAddress:\t");
+							sb.Append(y.Address);
+						}
+						if(checkBoxPhone.Checked)
+						{
+							sb.Append("\r\nPhone:\t");
+							sb.Append(y.Phone);
+						}
+						if(checkBoxWeb.Checked)
+						{
+							sb.Append("\r\nWebsite:\t");
+							sb.Append(y.Url);
+						}
+						if(checkBoxEmail.Checked)
+						{
+							sb.Append("\r\nEmail:\t");
+							sb.Append(y.Email);
+						}
+						sb.Append("\r\n");
+						sw.WriteLine(sb.ToString());
 					}
-					if(checkBoxPhone.Checked)
-					{
-						sb.Append("\r\nPhone:\t");
-						sb.Append(y.Phone);
-					}
-					if(checkBoxWeb.Checked)
-					{
-						sb.Append("\r\nWebsite:\t");
-						sb.Append(y.Url);
-					}
-					if(checkBoxEmail.Checked)
-					{
-						sb.Append("\r\nEmail:\t");
-						sb.Append(y.Email);
-					}
-					sb.Append("\r\n");
-					sw.WriteLine(sb.ToString());
 				}
+			}
+			catch(System.Exception)
+			{
+				// The file could not be written, e.g. it is open in another program.
+				return false;
 			}
 			return true;
 		}

@@ -105,7 +105,15 @@ namespace YellCrawler
 					webTopic.availableTopics.Add(new TopicDisambigation.TopicInfo(item.referer, true));
 				}
 
-				webTopic.ShowDialog(owner);
+				// The dialog is shown on the owner's thread, which its window belongs to.
+				if(null != owner)
+				{
+					owner.Invoke(new MethodInvoker(delegate { webTopic.ShowDialog(owner); }));
+				}
+				else
+				{
+					webTopic.ShowDialog(owner);
+				}
 
 				foreach(TopicDisambigation.TopicInfo topic in webTopic.availableTopics)
 				{
@@ -213,9 +221,11 @@ namespace YellCrawler
 
 		public void GetResults(Array destination,int index,int count)
 		{
-			// Unlike ResultCount, this copies without taking the results lock while workers may
-			// still be adding.
-			results.CopyTo(index,destination,0,count);
+			// Like ResultCount, this takes the results lock, since workers may still be adding.
+			lock(results.SyncRoot)
+			{
+				results.CopyTo(index,destination,0,count);
+			}
 		}
 
 		public int ResultCount

@@ -62,7 +62,18 @@ namespace YellCrawler.Tests
 		[Fact]
 		public void OnlyTheCheckedTopicsAreSearched()
 		{
+			// The owner is a window with its own message loop, as the main window is; the
+			// framework's cross-thread check is on, as under a debugger.
+			Form owner = new Form();
+			System.Threading.ManualResetEvent shown = new System.Threading.ManualResetEvent(false);
+			owner.Load += delegate { shown.Set(); };
+			System.Threading.Thread ui = new System.Threading.Thread(delegate() { Application.Run(owner); });
+			ui.IsBackground = true;
+			ui.Start();
+			shown.WaitOne();
+			Control.CheckForIllegalCrossThreadCalls = true;
 			SearchManager manager = new SearchManager();
+			manager.owner = owner;
 			manager.Start("garden", "", SearchManager.Location.SPECIFIC, "Leeds", 1);
 			TopicDisambigation dialog = null;
 			for(int i = 0; i < 100 && null == dialog; i++)
@@ -81,6 +92,8 @@ namespace YellCrawler.Tests
 				Stand.Get<Button>(dialog, "buttonOK").PerformClick();
 			}));
 			Stand.Wait(manager, SearchManager.State.STOPPED);
+			Control.CheckForIllegalCrossThreadCalls = false;
+			owner.Invoke(new MethodInvoker(owner.Close));
 			Assert.Equal(new string[] { "Acme Garden Centre", "Green Fingers Ltd" }, Stand.Names(manager).ToArray(typeof(string)));
 		}
 
