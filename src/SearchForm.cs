@@ -901,7 +901,6 @@ namespace YellCrawler
 			// and 1005%100 gives the pence, always shown with two digits.
 			labelCredit.Text = "Current Balance - £ " + (balance/100).ToString() + "." + (balance%100).ToString("00");
 
-			string option = null;
 			if(0 < manager.ResultCount)
 			{
 				// A single item other than "1-50" can only be the "No results" placeholder. It is
@@ -915,8 +914,7 @@ namespace YellCrawler
 				// the current item count, so each tick adds only the pages that are new.
 				for(int i = comboBoxSelectResults.Items.Count; i < (manager.ResultCount -1)/50 +1; i++)
 				{
-					option = (i*50+1 +"-"+(i+1)*50);
-					comboBoxSelectResults.Items.Add(option);
+					comboBoxSelectResults.Items.Add(i*50+1 +"-"+(i+1)*50);
 				}
 			}
 			else
@@ -1391,7 +1389,7 @@ namespace YellCrawler
 			}
 			// Only the exact trimmed reply "Success" unlocks. Any exception leaves result empty,
 			// so the method returns false.
-			return ((string)"Success" == result);
+			return ("Success" == result);
 		}
 
 		private static string GetCurrentBalance(string username, string password)

@@ -274,13 +274,11 @@ namespace YellCrawler
 			string			strFirm		= System.Web.HttpUtility.UrlEncode(firm);
 			string			strLocation	= System.Web.HttpUtility.UrlEncode(where);
 	
-			string			strRet		= "http://www.yell.com/ucs/UcsSearchAction.do?" + 
-										  "searchType=classic&ooa=on&keywords=" +
-										  strKeywords + "&companyName=" +
-										  strFirm + "&location=" +
-										  strLocation + "&x=37&y=9";
-
-			return strRet;
+			return "http://www.yell.com/ucs/UcsSearchAction.do?" + 
+				   "searchType=classic&ooa=on&keywords=" +
+				   strKeywords + "&companyName=" +
+				   strFirm + "&location=" +
+				   strLocation + "&x=37&y=9";
 		}
 
 		private static bool GetRelatedTerms(string term,out ArrayList related)
