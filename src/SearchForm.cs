@@ -643,13 +643,13 @@ namespace YellCrawler
 		private void SearchForm_Load(object sender, System.EventArgs e)
 		{
 			// Authenticate
-			Login l = new Login();
+			Login login = new Login();
 			string credit = null;
 			// The login dialog is shown again until the balance reply parses as an integer, or
 			// until the user cancels. An empty or non-numeric reply counts as a failed login.
-			while(DialogResult.OK == l.ShowDialog(this))
+			while(DialogResult.OK == login.ShowDialog(this))
 			{
-				credit = GetCurrentBalance(l.textBoxUsername.Text, l.textBoxPassword.Text);
+				credit = GetCurrentBalance(login.textBoxUsername.Text, login.textBoxPassword.Text);
 				try
 				{
 					balance = Int32.Parse(credit);
@@ -659,8 +659,8 @@ namespace YellCrawler
 					MessageBox.Show(this, "We are sorry but we could not authenticate you at this time. If you don't have an account go to www.pritatix.example and created one for free.", "PritaTix", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					continue;
 				}
-				user = l.textBoxUsername.Text;
-				password = l.textBoxPassword.Text;
+				user = login.textBoxUsername.Text;
+				password = login.textBoxPassword.Text;
 				break;
 			}
 			
@@ -817,7 +817,7 @@ namespace YellCrawler
 			// Check params
 			SearchManager.Location loc;
 			string locName = string.Empty;
-			int neededColumns = 1;
+			int threads = 1;
 			if(string.Empty == textBoxSearch.Text && string.Empty == textBoxFirm.Text)
 			{
 				MessageBox.Show(this, "You must choose a search term.", "PritaTix", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -865,7 +865,7 @@ namespace YellCrawler
 			}
 			// The search starts before the old rows are cleared. New results always start locked,
 			// so Unlock is enabled again.
-			manager.Start(textBoxSearch.Text, textBoxFirm.Text, loc, locName, neededColumns);
+			manager.Start(textBoxSearch.Text, textBoxFirm.Text, loc, locName, threads);
 
 			// Clear data
 			listViewResults.Items.Clear();
@@ -1066,29 +1066,29 @@ namespace YellCrawler
 		private bool SaveToExcel(string path)
 		{	// Save to excel
 			// HDR=Yes makes the sheet's first row supply the column names used in the INSERT.
-			string myConnection = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path + ";Extended Properties=\"Excel 8.0;HDR=Yes;IMEX=2\"";
+			string connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path + ";Extended Properties=\"Excel 8.0;HDR=Yes;IMEX=2\"";
 			StringBuilder sbSql = new StringBuilder("INSERT INTO results (Id, Name, Address, Phone, Website, Email) VALUES (");
 			int resultCount = manager.ResultCount;
 			int sbOriginalLength = sbSql.Length;
 			int iter = 1;
-			string configPath;
-			string pattern;
+			string programPath;
+			string templatePath;
 			int pos;
-			OleDbConnection myAccessConn = null;
+			OleDbConnection connection = null;
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
+				programPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+				pos = programPath.LastIndexOf(Path.DirectorySeparatorChar);
 				// The template is copied from the executable's folder over the chosen file. The
 				// INSERTs need its existing "results" table with these six columns.
-				pattern = configPath.Substring(0, pos+1) + "template.xls";
-				File.Copy(pattern, path, true);
+				templatePath = programPath.Substring(0, pos+1) + "template.xls";
+				File.Copy(templatePath, path, true);
 				manager.GetResults(res, 0, resultCount);
-				myAccessConn = new OleDbConnection(myConnection);
+				connection = new OleDbConnection(connectionString);
 				OleDbCommand cmd = new OleDbCommand();
-				myAccessConn.Open();
-				cmd.Connection = myAccessConn;
+				connection.Open();
+				cmd.Connection = connection;
 				sbSql.Length = sbOriginalLength;
 				// One row of blank values is written before the real rows, so it precedes them in
 				// the sheet.
@@ -1112,13 +1112,13 @@ namespace YellCrawler
 					cmd.Parameters.AddWithValue("@Email", checkBoxEmail.Checked ? y.Email.Replace("'", "") : "");
 					cmd.ExecuteNonQuery();
 				}
-				myAccessConn.Close();
+				connection.Close();
 			}
 			catch(System.Exception e)
 			{
-				if(null != myAccessConn && ConnectionState.Open == myAccessConn.State)
+				if(null != connection && ConnectionState.Open == connection.State)
 				{
-					myAccessConn.Close();
+					connection.Close();
 				}
 				MessageBox.Show(e.ToString());
 				return false;
@@ -1128,27 +1128,27 @@ namespace YellCrawler
 
 		private bool SaveToAccess(string path)
 		{	// Save to Access
-			string configPath;
-			string pattern;
+			string programPath;
+			string templatePath;
 			int pos;
-			string myConnection = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path;
+			string connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path;
 			StringBuilder sbSql = new StringBuilder("INSERT INTO results (Id, Name, Address, Phone, Website, Email) VALUES (");
 			int resultCount = manager.ResultCount;
 			int sbOriginalLength = sbSql.Length;
 			int iter = 1;
-			OleDbConnection myAccessConn = null;
+			OleDbConnection connection = null;
 			YellEntry []res = new YellEntry[resultCount];
 			try
 			{
-				configPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-				pos = configPath.LastIndexOf(Path.DirectorySeparatorChar);
-				pattern = configPath.Substring(0, pos+1) + "template.mdb";
-				File.Copy(pattern, path, true);
+				programPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+				pos = programPath.LastIndexOf(Path.DirectorySeparatorChar);
+				templatePath = programPath.Substring(0, pos+1) + "template.mdb";
+				File.Copy(templatePath, path, true);
 				manager.GetResults(res, 0, resultCount);
-				myAccessConn = new OleDbConnection(myConnection);
+				connection = new OleDbConnection(connectionString);
 				OleDbCommand cmd = new OleDbCommand();
-				myAccessConn.Open();
-				cmd.Connection = myAccessConn;
+				connection.Open();
+				cmd.Connection = connection;
 				sbSql.Length = sbOriginalLength;
 				sbSql.Append("?, ?, ?, ?, ?, ?)");
 				cmd.CommandText = sbSql.ToString();
@@ -1172,13 +1172,13 @@ namespace YellCrawler
 						// skip this entry
 					}
 				}
-				myAccessConn.Close();
+				connection.Close();
 			}
 			catch(System.Exception e)
 			{
-				if(null != myAccessConn && ConnectionState.Open == myAccessConn.State)
+				if(null != connection && ConnectionState.Open == connection.State)
 				{
-					myAccessConn.Close();
+					connection.Close();
 				}
 				MessageBox.Show(e.ToString());
 				return false;
