@@ -941,8 +941,8 @@ namespace YellCrawler
 
 			// Search is enabled only when STOPPED and Stop only when RUNNING. In any other state
 			// both are disabled.
-			buttonStart.Enabled = (manager.State_ == SearchManager.State.STOPPED);
-			buttonStop.Enabled = (manager.State_ == SearchManager.State.RUNNING);
+			buttonStart.Enabled = (manager.CurrentState == SearchManager.State.STOPPED);
+			buttonStop.Enabled = (manager.CurrentState == SearchManager.State.RUNNING);
 		}
 
 		private void comboBoxSelectResults_SelectedIndexChanged(object sender, System.EventArgs e)

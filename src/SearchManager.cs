@@ -239,7 +239,7 @@ namespace YellCrawler
 			}
 		}
 
-		public State State_
+		public State CurrentState
 		{
 			get{ return state; }
 		}

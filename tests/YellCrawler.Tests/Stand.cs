@@ -52,11 +52,11 @@ namespace YellCrawler.Tests
 
 		public static void Wait(SearchManager manager, SearchManager.State state)
 		{
-			for(int i = 0; i < 600 && state != manager.State_; i++)
+			for(int i = 0; i < 600 && state != manager.CurrentState; i++)
 			{
 				Thread.Sleep(100);
 			}
-			Assert.Equal(state, manager.State_);
+			Assert.Equal(state, manager.CurrentState);
 		}
 
 		public static YellCrawler.YellEntry[] Entries(SearchManager manager)
