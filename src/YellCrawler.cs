@@ -25,66 +25,10 @@ namespace YellCrawler
 		public delegate void AdditionalLinksHandler( string source, ArrayList links );
 		public delegate void DisambiguationHandler( string url, bool locationRelated );
 
-		public event TargetRequestHandler TargetRequest
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				m_TargetRequest += value;
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				m_TargetRequest -= value;
-			}
-		}
-		
-		public event ResultsFoundHandler ResultsFound
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				m_ResultsFound += value;
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				m_ResultsFound -= value;
-			}
-		}
-
-		public event AdditionalLinksHandler AdditionalLinks
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				m_AdditionalLinks += value;
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				m_AdditionalLinks -= value;
-			}
-		}
-
-		public event DisambiguationHandler Disambiguation
-		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add
-			{
-				m_Disambiguation += value;
-			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove
-			{
-				m_Disambiguation -= value;
-			}
-		}
-
-		private TargetRequestHandler	m_TargetRequest = null;
-		private ResultsFoundHandler		m_ResultsFound = null;
-		private AdditionalLinksHandler	m_AdditionalLinks = null;
-		private DisambiguationHandler	m_Disambiguation = null;
+		public event TargetRequestHandler	TargetRequest;
+		public event ResultsFoundHandler	ResultsFound;
+		public event AdditionalLinksHandler	AdditionalLinks;
+		public event DisambiguationHandler	Disambiguation;
 
 		public YellCrawler()
 		{
@@ -100,7 +44,7 @@ namespace YellCrawler
 			// Loops until the TargetRequest handler returns null, and throws if no handler is
 			// subscribed. Each pass reuses the same two lists, so handlers must copy them if they
 			// keep them past the call.
-			while( null != (search = m_TargetRequest()) )
+			while( null != (search = TargetRequest()) )
 			{
 				// Clearing here and not in finally keeps the lists intact while the handlers run.
 				output.Clear();
@@ -114,8 +58,8 @@ namespace YellCrawler
 
 					if( IsDisambiguationPage( content, links, out locationRelated ) )
 					{
-						if( m_Disambiguation != null )
-							m_Disambiguation( search.url, locationRelated );
+						if( Disambiguation != null )
+							Disambiguation( search.url, locationRelated );
 
 						// Skips the results step, but the finally block still runs, so the
 						// suggested links reach AdditionalLinks and ResultsFound receives an empty
@@ -143,8 +87,8 @@ namespace YellCrawler
 					// Runs even after a caught exception or an empty download, so the handlers get
 					// a call for every search; both handlers must be subscribed, since neither is
 					// null-checked here.
-					m_AdditionalLinks( search.url, links );
-					m_ResultsFound( output );
+					AdditionalLinks( search.url, links );
+					ResultsFound( output );
 				}
 			}
 		}
