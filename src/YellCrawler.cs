@@ -289,9 +289,17 @@ namespace YellCrawler
 
 		private static void AddSitesv2( string content, ArrayList container )
 		{
-			// IgnorePatternWhitespace drops the literal CR/LF/tab padding, so only the tokens
+			// IgnorePatternWhitespace drops the line breaks and tab padding, so only the tokens
 			// count. The lookahead limits matches to headings with no link inside the h2.
-			MatchCollection mc = Regex.Matches( content, "<div\\ class=\"companyname\">[^<]*<h2>(?=[^<]*</h2>)(?<name>[^<]*)\r\n\t\t\t\t\t\t\t\t\t\t\t  (.|\\n)*?\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t   <div\\ class=\"address\">\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t (?<address>[^<]*)\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t [^<]*</div>\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t [^<]*<div\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t [^<]*<div\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t [^<]*<strong>[\\D]*\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t (?<phone>[^\\n]*)",
+			MatchCollection mc = Regex.Matches( content, @"<div\ class=""companyname"">[^<]*<h2>(?=[^<]*</h2>)(?<name>[^<]*)
+											  (.|\n)*?
+													   <div\ class=""address"">
+																 (?<address>[^<]*)
+																 [^<]*</div>
+																 [^<]*<div
+																 [^<]*<div
+																 [^<]*<strong>[\D]*
+																 (?<phone>[^\n]*)",
 				System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace |
 				System.Text.RegularExpressions.RegexOptions.Compiled );
 
@@ -312,7 +320,15 @@ namespace YellCrawler
 		private static void AddSitesv3( string content, ArrayList container )
 		{
 			// Targets the "fle-companyname" block. The name is taken as is and not cleaned.
-			MatchCollection mc = Regex.Matches( content, "<div\\ class=\"fle\\-companyname\">[^<]*<h2>(?<name>[^<]*)</h2>\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t(.|\\n)*?\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t <div\\ class=\"address\">\\s\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t(?<address>[^<]*)\r\n\t\t\t\t\t\t\t\t\t\t\t\t   [^<]*</div>\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t   [^<]*<div\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t [^<]*<div\r\n\t\t\t\t\t\t\t\t\t\t\t\t   [^<]*<strong>[\\D]*\r\n\t\t\t\t\t\t\t\t\t\t\t\t   (?<phone>[^\\n]*)",
+			MatchCollection mc = Regex.Matches( content, @"<div\ class=""fle\-companyname"">[^<]*<h2>(?<name>[^<]*)</h2>
+													(.|\n)*?
+													 <div\ class=""address"">\s
+													(?<address>[^<]*)
+												   [^<]*</div>
+													   [^<]*<div
+													 [^<]*<div
+												   [^<]*<strong>[\D]*
+												   (?<phone>[^\n]*)",
 				System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace |
 				System.Text.RegularExpressions.RegexOptions.Compiled );
 
